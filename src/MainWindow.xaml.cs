@@ -19,7 +19,7 @@ using System.Windows.Threading;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Xml;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Toolkit.Uwp.Notifications;
 using NLog;
 using RenleRo.Models;
@@ -292,6 +292,8 @@ public partial class MainWindow : Window
         // corrupted.
         if (!willClose)
         {
+            // The tray icon is otherwise created on the window's first load, which /hidden never reaches.
+            MyNotifyIcon.ForceCreate(false);
             // A first argument of "/hidden" starts the app in the tray only.
             if(App.cmdargs.Count > 0 && App.cmdargs[0] == "/hidden")
             {
