@@ -215,7 +215,7 @@ public class Initializer
                     new XElement(ns + "StartWhenAvailable", "true"),
                     new XElement(ns + "Enabled", XmlConvert.ToString(enabled))),
                 new XElement(ns + "Actions", new XAttribute("Context", "Author"), new XElement(ns + "Exec",
-                    new XElement(ns + "Command", Path.Combine(CDIParser.CDIDirPath, "DiskInfo64.exe")),
+                    new XElement(ns + "Command", CDIParser.CDIExePath),
                     new XElement(ns + "Arguments", "/CopyExit")))));
 
             Directory.CreateDirectory(Constant.AppDataPath);

@@ -15,6 +15,7 @@ internal class CDIParser
     public record SMARTEntry(string Id, int Current, int Worst, int Threshold, ulong RawValue);
 
     internal static readonly string CDIDirPath = Path.Combine(Initializer.GetDDPExeDirPath(), "lib", "CrystalDiskInfo");
+    internal static readonly string CDIExePath = Path.Combine(CDIDirPath, "DiskInfo64.exe");
     private static readonly Regex DiskHeaderRegex = new(@"^\s*\(\d+\)\s+(.+?)\s*$");
     private static readonly Regex SpecLineRegex = new(@"^\s*(.+?) : (.*?)\s*$");
     private static readonly Regex SMARTRowRegex = new(@"^([0-9A-F]{2}) ([\d_]{3}) ([\d_]{3}) ([\d_]{3}) ([0-9A-F]+) ");
@@ -27,9 +28,8 @@ internal class CDIParser
     // CrystalDiskInfo を実行し、DiskInfo.txt を書き直させる
     public static void RunCDI()
     {
-        string exePath = Path.Combine(CDIDirPath, "DiskInfo64.exe");
-        using Process process = Process.Start(new ProcessStartInfo(exePath, "/CopyExit") { UseShellExecute = true, WorkingDirectory = CDIDirPath })
-            ?? throw new InvalidOperationException($"{exePath} を起動できません");
+        using Process process = Process.Start(new ProcessStartInfo(CDIExePath, "/CopyExit") { UseShellExecute = true, WorkingDirectory = CDIDirPath })
+            ?? throw new InvalidOperationException($"{CDIExePath} を起動できません");
         process.WaitForExit();
     }
 
