@@ -3,7 +3,7 @@ using System.IO;
 
 namespace RenleRo;
 
-internal class DiskInfoWatcher
+internal class DiskInfoWatcher : IDisposable
 {
     private const uint IgnoreWatcherEventMilliSec = 5 * 1000;
     internal readonly FileSystemWatcher diskinfo_watcher;
@@ -35,6 +35,13 @@ internal class DiskInfoWatcher
     ~DiskInfoWatcher()
     {
         diskinfo_watcher.Dispose();
+    }
+
+    // diskinfo_watcherを終了時に削除する（StopWatchingは一時停止なので削除しない）
+    public void Dispose()
+    {
+        diskinfo_watcher.Dispose();
+        GC.SuppressFinalize(this);
     }
 
     // ファイルやフォルダが変更されたときに呼び出されるメソッドです

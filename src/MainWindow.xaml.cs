@@ -490,7 +490,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Throws if the stored timestamp cannot be parsed or is not earlier than now, which treats a
-    /// clock set back as an error. Nothing here catches the exception. The round-trip "o" format
+    /// clock set back as an error. ChangeRunMode and PeriodicalLicenseCheck catch the exception and
+    /// switch to WatchSetBack. The round-trip "o" format
     /// keeps the offset, so the next parse compares exact instants.
     /// </summary>
     private void SaveLastTimeUsed()
@@ -527,7 +528,15 @@ public partial class MainWindow : Window
                 ShowUserInfoOnUserInfoView();
                 ChangeView(Views.FailurePrediction);
                 tbActive.Visibility = Visibility.Hidden;
-                SaveLastTimeUsed();
+                try
+                {
+                    SaveLastTimeUsed();
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn(ex, "時計が戻されていることを検出");
+                    ChangeRunMode(Initializer.RunMode.WatchSetBack);
+                }
                 break;
             case Initializer.RunMode.UserRegistration:
                 SideMenuBar.IsEnabled = false;
@@ -591,7 +600,17 @@ public partial class MainWindow : Window
         // The reference time is updated only after the set-back test, so each tick is compared
         // against the previous one.
         init.setBackDetector.UpdateAndSaveRefTime(DateTime.Now);
-        SaveLastTimeUsed();
+        try
+        {
+            SaveLastTimeUsed();
+        }
+        catch (Exception ex)
+        {
+            logger.Warn(ex, "時計が戻されていることを検出");
+            // The menu is enabled only in Normal mode, so a set-back already shown above is not shown twice.
+            if (SideMenuBar.IsEnabled) ChangeRunMode(Initializer.RunMode.WatchSetBack);
+            return;
+        }
 
         // ライセンス期限予告通知
         ShowNotifyThresholdLicenseDays();
@@ -739,13 +758,15 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Disposing the tray icon removes it from the notification area as the app exits.
+    /// Disposing the tray icon removes it from the notification area as the app exits; the drive
+    /// info watcher is released with it.
     /// </summary>
     protected override void OnClosing(CancelEventArgs e)
     {
         logger.Info("実行終了");
         willClose = true;
         MyNotifyIcon?.Dispose(); // Dispose NotifyIcon (タスクトレイ上のアイコン)
+        watcher?.Dispose();
         base.OnClosing(e);
     }
 
@@ -822,6 +843,12 @@ public partial class MainWindow : Window
 
     private void ToastNotificationManagerCompat_OnActivated(ToastNotificationActivatedEventArgsCompat e)
     {
+        if (!Dispatcher.CheckAccess())
+        {
+            // 通知のクリックは別スレッドで届くので、UIスレッドで動かすようにする
+            Dispatcher.Invoke(() => ToastNotificationManagerCompat_OnActivated(e));
+            return;
+        }
         ToastArguments args = ToastArguments.Parse(e.Argument);
         var window = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
         if (window != null)
@@ -889,6 +916,7 @@ public partial class MainWindow : Window
                     "DDP エラー",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
+            Cursor = Cursors.Arrow;
             return;
         }
         string CDIResTexts = CDIResult.ParseAndOutput();
@@ -1117,6 +1145,7 @@ public partial class MainWindow : Window
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
             TerminateApplication();
+            return;
         }
         logger.Info("ユーザー情報の登録完了");
         init.IsLicenseExpiredOnline();

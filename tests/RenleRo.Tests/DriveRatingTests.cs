@@ -119,5 +119,9 @@ public class DriveRatingTests
         Thread.Sleep(1000);
         Assert.Equal(1, calls);
         watcher.StopWatching();
+
+        // Disposed, the watcher can no longer be switched back on as DiagnoseDrives does
+        watcher.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => watcher.diskinfo_watcher.EnableRaisingEvents = true);
     }
 }
