@@ -994,7 +994,7 @@ public partial class MainWindow : Window
                 DandActionLevel = 0;
             }
 
-            if (DandActionLevel >= 4)
+            if (DandActionLevel >= NotifyShowThresholdSeverity)
             {
                 // Each drive at level 4 or above adds one "Model : message" line, and all lines go
                 // into a single toast.
