@@ -253,8 +253,7 @@ public partial class MainWindow : Window
 
         try
         {
-            FileSystemEventHandler diskInfoChangedHandler = ScheduledDiagnoseDrives;
-            watcher = new DiskInfoWatcher(in diskInfoChangedHandler);
+            watcher = new DiskInfoWatcher(ScheduledDiagnoseDrives);
         }
         catch (Exception e)
         {
@@ -270,8 +269,7 @@ public partial class MainWindow : Window
 
         try
         {
-            EventHandler licenseCheckHandler = PeriodicalLicenseCheck;
-            appValidityWatcher = new AppValidityWatcher(in licenseCheckHandler);
+            appValidityWatcher = new AppValidityWatcher(PeriodicalLicenseCheck);
         }
         catch (Exception e)
         {
@@ -812,8 +810,7 @@ public partial class MainWindow : Window
     // プロトタイプより
     private void ShowNotify(object sender, RoutedEventArgs e)
     {
-        string test = "Test";
-        ShowNotify(in test);
+        ShowNotify("Test");
     }
 
     private void DiagnoseDrivesBtnClick(object sender, RoutedEventArgs e)
